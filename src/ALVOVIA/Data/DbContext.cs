@@ -69,7 +69,8 @@ namespace ALVOVIA.Data
         {
             get
             {
-                return _dbTransaction as DbTransaction;
+                // A committed or rolled-back transaction has no connection and is no longer current.
+                return _dbTransaction?.Connection == null ? null : _dbTransaction as DbTransaction;
             }
         }
         #endregion
