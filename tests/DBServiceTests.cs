@@ -32,12 +32,12 @@ public class DBServiceTests
         Assert.Equal(2, await db.ExecuteSqlCommandAsync("INSERT INTO exec_rows VALUES (@p0, @p1, NULL), (@p2, @p1, NULL)", 2, "b", 3));
         Assert.Equal(1, db.ExecuteSqlCommand("INSERT INTO exec_rows VALUES (@id, @name, @code)",
             new DBParameters { { "@id", 4 }, { "@name", "  " }, { "@code", "", "N" } }));
-        Assert.Equal(3, await db.ExecuteSqlCommandAsync("UPDATE exec_rows SET code = @code WHERE id > @id",
-            new DBParameters { { "@code", "z" }, { "@id", 1 } }));
+        Assert.Equal(2, await db.ExecuteSqlCommandAsync("UPDATE exec_rows SET code = @code WHERE code IS NULL",
+            new DBParameters { { "@code", "z" } }));
 
         var rows = db.GetEntityDataList("SELECT id, name, code FROM exec_rows ORDER BY id", null,
             r => $"{r.GetValue<int>(0)}:{r.GetValue<string>(1) ?? "NULL"}:{r.GetValue<string>(2)}");
-        Assert.Equal(new[] { "1:a:x", "2:b:z", "3:b:z", "4:NULL:z" }, rows);
+        Assert.Equal(new[] { "1:a:x", "2:b:z", "3:b:z", "4:NULL:N" }, rows);
     }
 
     [Fact]
