@@ -14,19 +14,14 @@ public class DBServiceTests
         public string Computed => "fixed";
     }
 
-    static IDBService WithPeople()
-    {
-        var db = Db.Open();
-        db.ExecuteSqlCommand("CREATE TEMPORARY TABLE people (ID INT, USERNAME VARCHAR(20), nick VARCHAR(20) NULL, computed VARCHAR(20))");
-        db.ExecuteSqlCommand("INSERT INTO people VALUES (1, 'ada', NULL, 'x'), (2, 'grace', 'g', 'y'), (3, 'alan', NULL, 'z')");
-        return db;
-    }
+    static IDBService WithPeople() => Db.Open(
+        "CREATE TEMPORARY TABLE people (ID INT, USERNAME VARCHAR(20), nick VARCHAR(20) NULL, computed VARCHAR(20))",
+        "INSERT INTO people VALUES (1, 'ada', NULL, 'x'), (2, 'grace', 'g', 'y'), (3, 'alan', NULL, 'z')");
 
     [Fact]
     public async Task ExecuteSqlCommandBindsPositionalAndNamedParameters()
     {
-        using var db = Db.Open();
-        db.ExecuteSqlCommand("CREATE TEMPORARY TABLE exec_rows (id INT, name VARCHAR(20) NULL, code VARCHAR(5) NULL)");
+        using var db = Db.Open("CREATE TEMPORARY TABLE exec_rows (id INT, name VARCHAR(20) NULL, code VARCHAR(5) NULL)");
 
         Assert.Equal(1, db.ExecuteSqlCommand("INSERT INTO exec_rows VALUES (@p0, @p1, @p2)", 1, "a", "x"));
         Assert.Equal(2, await db.ExecuteSqlCommandAsync("INSERT INTO exec_rows VALUES (@p0, @p1, NULL), (@p2, @p1, NULL)", 2, "b", 3));
@@ -120,9 +115,8 @@ public class DBServiceTests
     [Fact]
     public void OneWordQueryRunsAsStoredProcedure()
     {
-        using var db = Db.Open();
-        db.ExecuteSqlCommand("DROP PROCEDURE IF EXISTS test_add");
-        db.ExecuteSqlCommand("CREATE PROCEDURE test_add(IN a INT, IN b INT) SELECT a + b AS total");
+        using var db = Db.Open("DROP PROCEDURE IF EXISTS test_add",
+            "CREATE PROCEDURE test_add(IN a INT, IN b INT) SELECT a + b AS total");
 
         Assert.Equal(5, db.GetEntityData("  test_add ", new DBParameters { { "@a", 2 }, { "@b", 3 } }, r => r.ConvertTo<int>("total")));
     }
@@ -130,10 +124,8 @@ public class DBServiceTests
     [Fact]
     public async Task CommandsJoinTheTransactionAndTheServiceWorksAfterItEnds()
     {
-        using var db = Db.Open();
+        using var db = Db.Open("DROP TABLE IF EXISTS tx_rows", "CREATE TABLE tx_rows (id INT) ENGINE=InnoDB");
         using var other = Db.Open();
-        db.ExecuteSqlCommand("DROP TABLE IF EXISTS tx_rows");
-        db.ExecuteSqlCommand("CREATE TABLE tx_rows (id INT) ENGINE=InnoDB");
         int Count(IDBService s) => s.GetEntityData("SELECT COUNT(*) FROM tx_rows", null, r => r.ConvertTo<int>(0));
 
         var tx = db.BeginTransaction();

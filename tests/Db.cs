@@ -28,8 +28,14 @@ static class Db
         return services.BuildServiceProvider().GetRequiredService<IDBFactory>();
     }
 
-    public static IDBService Open() =>
-        Factory(new DBSettings { Key = "main", WriteConnectionString = Write, ProviderName = Provider }).GetDbContext("");
+    /// <summary>A DBService on the first entry, after running each setup command on it.</summary>
+    public static IDBService Open(params string[] setup)
+    {
+        var db = Factory(new DBSettings { Key = "main", WriteConnectionString = Write, ProviderName = Provider }).GetDbContext("");
+        foreach (var command in setup)
+            db.ExecuteSqlCommand(command);
+        return db;
+    }
 
     public static string Database(IDBService db) =>
         db.GetEntityData("SELECT DATABASE()", null, r => r.GetValue<string>(0));

@@ -6,13 +6,9 @@ public class ExtensionTests
 {
     const string Query = "SELECT i, n, s, list FROM helpers";
 
-    static IDBService WithHelpers()
-    {
-        var db = Db.Open();
-        db.ExecuteSqlCommand("CREATE TEMPORARY TABLE helpers (i INT, n INT NULL, s VARCHAR(20), list VARCHAR(20))");
-        db.ExecuteSqlCommand("INSERT INTO helpers VALUES (42, NULL, 'abc', '1, 2,,3')");
-        return db;
-    }
+    static IDBService WithHelpers() => Db.Open(
+        "CREATE TEMPORARY TABLE helpers (i INT, n INT NULL, s VARCHAR(20), list VARCHAR(20))",
+        "INSERT INTO helpers VALUES (42, NULL, 'abc', '1, 2,,3')");
 
     [Fact]
     public async Task ReaderHelpersReadConvertAndSplit()
