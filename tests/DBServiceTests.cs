@@ -131,7 +131,9 @@ public class DBServiceTests
         var tx = db.BeginTransaction();
         Assert.Same(tx, db.CurrentTransaction);
         await db.ExecuteSqlCommandAsync("INSERT INTO tx_rows VALUES (@p0)", 1);
-        Assert.Equal(1, Count(db));
+        using (var command = ((DbContext)db).CreateCommand("INSERT INTO tx_rows VALUES (3)"))
+            command.ExecuteNonQuery();
+        Assert.Equal(2, Count(db));
         Assert.Equal(0, Count(other));
         tx.Rollback();
         Assert.Null(db.CurrentTransaction);

@@ -33,7 +33,7 @@ namespace ALVOVIA.Data
             {
                 if (disposing)
                 {
-                    if (_dbServiceFactory == null)
+                    if (_dbServiceFactory != null)
                         _dbServiceFactory = null;
                 }
             }

@@ -59,8 +59,11 @@ namespace ALVOVIA.Data
 
         public DbTransaction BeginTransaction()
         {
-            // Tracked so CurrentTransaction can return it and Close can dispose it.
-            _dbTransaction = _underlyingConnection.BeginTransaction();
+            // Tracked so CurrentTransaction can return it and Close can dispose it. A nested begin
+            // throws here and keeps the open one; a finished one it replaces is disposed.
+            var transaction = _underlyingConnection.BeginTransaction();
+            _dbTransaction?.Dispose();
+            _dbTransaction = transaction;
             // The cast yields null when the provider's transaction does not derive from
             // DbTransaction.
             return _dbTransaction as DbTransaction;
@@ -80,7 +83,16 @@ namespace ALVOVIA.Data
         private void OpenUnderlyingConnection()
         {
             _underlyingConnection = _connectionInformation.CreateConnection();
-            _underlyingConnection.Open();
+            try
+            {
+                _underlyingConnection.Open();
+            }
+            catch
+            {
+                // The constructor throws, so no caller can dispose the connection later.
+                _underlyingConnection.Dispose();
+                throw;
+            }
         }
         private void InitializeConnectionInformation()
         {
@@ -102,6 +114,7 @@ namespace ALVOVIA.Data
             // Trimmed first so surrounding spaces do not make a procedure name look like SQL text.
             query = query.Trim();
             IDbCommand dbCommand = _underlyingConnection.CreateCommand();
+            dbCommand.Transaction = CurrentTransaction;
 
             // Any inner space marks SQL text. "SELECT * FROM T" runs as text and "GetOrders" runs
             // as a stored procedure. The query must not be null.
