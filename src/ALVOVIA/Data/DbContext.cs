@@ -12,8 +12,8 @@ namespace ALVOVIA.Data
         #region Private fields
         private ConnectionInformation _connectionInformation = null;
         private IDbConnection _underlyingConnection = null;
-        private readonly string CONNECTION_STRING = string.Empty;
-        private readonly string CONNECTION_PROVIDER = string.Empty;
+        private readonly string _connectionString = string.Empty;
+        private readonly string _providerName = string.Empty;
         private IDbTransaction? _dbTransaction = null;
         #endregion
 
@@ -30,8 +30,8 @@ namespace ALVOVIA.Data
             if (string.IsNullOrWhiteSpace(providerName))
                 throw new ArgumentNullException("Provider name string may not be null");
 
-            CONNECTION_STRING = connectionString;
-            CONNECTION_PROVIDER = providerName;
+            _connectionString = connectionString;
+            _providerName = providerName;
             InitializeConnectionInformation();
             OpenUnderlyingConnection();
         }
@@ -96,7 +96,7 @@ namespace ALVOVIA.Data
         }
         private void InitializeConnectionInformation()
         {
-            _connectionInformation = new ConnectionInformation(CONNECTION_STRING, CONNECTION_PROVIDER);
+            _connectionInformation = new ConnectionInformation(_connectionString, _providerName);
         }
         private void Close()
         {

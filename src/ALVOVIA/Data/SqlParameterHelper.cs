@@ -97,35 +97,35 @@ namespace ALVOVIA.Data
             {
                 string connectionString = "";
 
-                DBSettings currnetConn = null;
+                DBSettings currentConn = null;
 
                 // An empty or whitespace key falls back to the first configured entry, so list
                 // order decides the default connection.
                 if (string.IsNullOrWhiteSpace(connectionKey))
-                    currnetConn = settings.FirstOrDefault();
+                    currentConn = settings.FirstOrDefault();
                 else
-                    currnetConn = settings.FirstOrDefault(d => string.Compare(d.Key, connectionKey, true) == 0
+                    currentConn = settings.FirstOrDefault(d => string.Compare(d.Key, connectionKey, true) == 0
                         || (d.Keys?.Any(k => string.Compare(k, connectionKey, true) == 0) ?? false));
 
-                if (currnetConn != null)
+                if (currentConn != null)
                 {
                     // An explicit true or false uses exactly that connection string with no
                     // fallback; a blank one ends in the exception below.
                     if (isReadOnly.HasValue)
                     {
                         if (isReadOnly.Value)
-                            connectionString = currnetConn.ReadConnectionString;
+                            connectionString = currentConn.ReadConnectionString;
                         else
-                            connectionString = currnetConn.WriteConnectionString;
+                            connectionString = currentConn.WriteConnectionString;
                     }
                     else
                     {
                         // With no read/write preference, the write connection is preferred and the
                         // read one is used only when no write string is set.
-                        connectionString = currnetConn.WriteConnectionString;
+                        connectionString = currentConn.WriteConnectionString;
 
                         if (string.IsNullOrWhiteSpace(connectionString))
-                            connectionString = currnetConn.ReadConnectionString;
+                            connectionString = currentConn.ReadConnectionString;
                     }
                 }
 
@@ -134,7 +134,7 @@ namespace ALVOVIA.Data
                 if (string.IsNullOrWhiteSpace(connectionString))
                     throw new Exception("DB Conecctions not configured!");
 
-                return new DBService(connectionString, currnetConn.ProviderName, provider.GetService<ILogger<DBService>>());
+                return new DBService(connectionString, currentConn.ProviderName, provider.GetService<ILogger<DBService>>());
             }));
         }
 
