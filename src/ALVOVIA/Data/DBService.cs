@@ -106,7 +106,7 @@ public class DBService : DbContext, IDBService
         var dataSet = new DataSet();
         try
         {
-            var conn = Connection as IDbConnection;
+            var conn = Connection;
             // Only the open is awaited; Fill below still runs synchronously on this thread.
             if (conn.State != ConnectionState.Open) await conn.OpenAsync().ConfigureAwait(false);
             using (var command = conn.CreateCommand())
@@ -638,7 +638,6 @@ public class DBService : DbContext, IDBService
     /// <returns>data object</returns>
     public T MapTo<T>(IDataReader dr) where T : new()
     {
-        T item = default(T);
         var businessEntityType = typeof(T);
         var hash = new Hashtable();
 
@@ -647,7 +646,7 @@ public class DBService : DbContext, IDBService
         {
             hash[info.Name.ToUpper()] = info;
         }
-        item = new T();
+        var item = new T();
         for (var index = 0; index < dr.FieldCount; index++)
         {
             // Lookup by upper-cased column name; unmatched columns are ignored.

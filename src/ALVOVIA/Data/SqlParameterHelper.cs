@@ -278,11 +278,7 @@ namespace ALVOVIA.Data
 
         public static T GetValue<T>(this IDataReader reader, string columnName, T defaultValue = default(T))
         {
-            T value = defaultValue;
-
-            value = GetValue<T>(reader, reader.GetOrdinal(columnName), defaultValue);
-
-            return value;
+            return GetValue<T>(reader, reader.GetOrdinal(columnName), defaultValue);
         }
 
         /// <summary>
@@ -318,11 +314,7 @@ namespace ALVOVIA.Data
 
         public static T ConvertTo<T>(this IDataReader reader, string columnName, T defaultValue = default(T))
         {
-            T value = defaultValue;
-
-            value = reader.ConvertTo<T>(reader.GetOrdinal(columnName), defaultValue);
-
-            return value;
+            return reader.ConvertTo<T>(reader.GetOrdinal(columnName), defaultValue);
         }
         
 
@@ -367,11 +359,7 @@ namespace ALVOVIA.Data
 
         public static async Task<T> GetValueAsync<T>(this IDataReader reader, string columnName, T defaultValue = default(T))
         {
-            T value = defaultValue;
-
-            value = await reader.GetValueAsync<T>(reader.GetOrdinal(columnName), defaultValue);
-
-            return value;
+            return await reader.GetValueAsync<T>(reader.GetOrdinal(columnName), defaultValue);
         }
 
         public static async Task<T> GetValueAsync<T>(this IDataReader reader, int columnIndex, T defaultValue = default(T))
@@ -400,7 +388,7 @@ namespace ALVOVIA.Data
 
             // The conversion rules match the synchronous GetValue: exact unboxing for value types,
             // ChangeType for the rest.
-            return await Task.FromResult(value);
+            return value;
         }
 
         public static async Task<T> ConvertToAsync<T>(this IDataReader reader, int columnIndex, T defaultValue = default(T))
@@ -424,7 +412,7 @@ namespace ALVOVIA.Data
                 value = (T)Convert.ChangeType(val, type);
             }
 
-            return await Task.FromResult(value);
+            return value;
         }
 
         /// <summary>
