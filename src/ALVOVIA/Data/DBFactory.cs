@@ -1,4 +1,3 @@
-using ALVOVIA.Data;
 using System;
 
 namespace ALVOVIA.Data
@@ -33,8 +32,7 @@ namespace ALVOVIA.Data
             {
                 if (disposing)
                 {
-                    if (_dbServiceFactory != null)
-                        _dbServiceFactory = null;
+                    _dbServiceFactory = null;
                 }
             }
 

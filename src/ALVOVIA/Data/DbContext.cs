@@ -149,8 +149,7 @@ namespace ALVOVIA.Data
                         _underlyingConnection.Dispose();
                         _underlyingConnection = null;
                     }
-                    if (_connectionInformation != null)
-                        _connectionInformation = null;
+                    _connectionInformation = null;
                 }
             }
 
